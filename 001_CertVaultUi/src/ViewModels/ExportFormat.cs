@@ -1,0 +1,11 @@
+namespace CertVault.Ui.ViewModels;
+
+/// <summary>
+/// Output encodings offered for export.
+/// </summary>
+public enum ExportFormat
+{
+    DerCer,
+    Pem,
+    P7b
+}
