@@ -17,7 +17,7 @@ public class CsrGenerationService
 
         var subject = BuildDistinguishedName(request);
 
-        if (request.KeyAlgorithm == CsrKeyAlgorithmType.Rsa)
+        if (request.KeyAlgorithm == CsrKeyAlgorithm.Rsa)
         {
             // A key size of zero or less falls back to 2048 bits. Other values are passed to
             // RSA.Create unchanged.
@@ -649,10 +649,10 @@ public class CsrGenerationService
     }
 
     /// <summary>
-    /// Backslashes are escaped before commas so that the backslash added for a comma is not
-    /// doubled. For example, "a,b" becomes "a\,b".
+    /// X500DistinguishedName takes no backslash escapes, so each value is quoted with inner quotes
+    /// doubled. For example, "a,b" becomes "\"a,b\"".
     /// </summary>
-    private static string Escape(string value) => value.Replace("\\", "\\\\").Replace(",", "\\,");
+    private static string Escape(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";
 
     private static void ApplySan(CertificateRequest csr, IReadOnlyList<string> sans)
     {

@@ -222,7 +222,7 @@ public class SslAnalysisService
         var findings = report.Findings;
 
         // Certificate-level findings (validity, signature, key strength, SAN) reuse the diagnostics engine.
-        findings.AddRange(_certChecks.Analyze(cert, report.ServerChain.Skip(1), checkPrivateKey: false)
+        findings.AddRange(_certChecks.Analyze(cert, report.ServerChain.Skip(1), checkRevocation: false)
             .Where(f => f.Name is not ("Trust chain" or "Private key" or "Certificate type")));
 
         findings.Add(report.HostnameMatches

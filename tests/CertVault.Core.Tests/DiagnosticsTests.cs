@@ -1,0 +1,21 @@
+using CertVault.Core.Services;
+
+namespace CertVault.Core.Tests;
+
+public class DiagnosticsTests
+{
+    [Fact]
+    public async Task DataFolderCheckPassesForFolderAndFailsForFile()
+    {
+        using var folder = new TempFolder();
+        var dataFolder = Path.Combine(folder.Path, "data");
+        var blocked = folder.Write("blocked", "a file where the folder should be");
+
+        var results = await Task.WhenAll(new SystemHealthService(dataFolder).RunAsync(), new SystemHealthService(blocked).RunAsync());
+
+        Assert.Equal(CheckStatus.Pass, results[0].Single(r => r.Name == "Application data folder").Status);
+        Assert.True(Directory.Exists(dataFolder));
+        Assert.Equal(CheckStatus.Fail, results[1].Single(r => r.Name == "Application data folder").Status);
+        Assert.Contains(results[0], r => r.Name == "Certificate store access (CurrentUser\\My)");
+    }
+}

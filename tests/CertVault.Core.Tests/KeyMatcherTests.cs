@@ -1,0 +1,44 @@
+using System.Security.Cryptography;
+using CertVault.Core.Services;
+
+namespace CertVault.Core.Tests;
+
+public class KeyMatcherTests
+{
+    private readonly KeyMatchService _service = new();
+
+    [Fact]
+    public void CertificateKeyAndCsrOfOneKeyMatch()
+    {
+        using var folder = new TempFolder();
+        using var key = RSA.Create(2048);
+        var cert = TestCertificates.SelfSigned("CN=match.example", key);
+        var csr = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=match.example", key,
+            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
+        using var otherKey = RSA.Create(2048);
+
+        var fromCert = _service.FromCertificateFile(folder.Write("cert.pem", cert.ExportCertificatePem()));
+        var fromKey = _service.FromPrivateKeyFile(folder.Write("key.pem", key.ExportRSAPrivateKeyPem()));
+        var fromCsr = _service.FromCsrFile(folder.Write("req.csr", csr));
+        var fromOther = _service.FromPrivateKeyFile(folder.Write("other.pem", otherKey.ExportPkcs8PrivateKeyPem()));
+
+        var match = KeyMatchService.Compare([fromCert, fromKey, fromCsr]);
+        Assert.True(match.AllMatch, match.Message);
+        Assert.Equal("RSA 2048", fromKey.Algorithm);
+        Assert.False(KeyMatchService.Compare([fromCert, fromOther, fromCsr]).AllMatch);
+        Assert.False(KeyMatchService.Compare([fromCert]).AllMatch);
+    }
+
+    [Fact]
+    public void EncryptedKeyWithoutPasswordAsksForIt()
+    {
+        using var folder = new TempFolder();
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var path = folder.Write("enc.pem", key.ExportEncryptedPkcs8PrivateKeyPem("pw",
+            new PbeParameters(PbeEncryptionAlgorithm.Aes128Cbc, HashAlgorithmName.SHA256, 1000)));
+
+        var ex = Assert.Throws<CryptographicException>(() => _service.FromPrivateKeyFile(path));
+        Assert.Equal("The private key is encrypted. Provide its password.", ex.Message);
+        Assert.Equal("ECDSA 256", _service.FromPrivateKeyFile(path, "pw").Algorithm);
+    }
+}
