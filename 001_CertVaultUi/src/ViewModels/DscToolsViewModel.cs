@@ -17,7 +17,7 @@ public class DscToolsViewModel : ViewModelBase
 
     public ObservableCollection<DscCertificateInfo> Certificates { get; } = [];
     public ObservableCollection<CheckItemViewModel> Checks { get; } = [];
-    public ObservableCollection<TokenProviderItem> Providers { get; } = [];
+    public ObservableCollection<ProtocolRowViewModel> Providers { get; } = [];
     public ObservableCollection<string> Readers { get; } = [];
 
     public DscCertificateInfo? SelectedCertificate
@@ -80,7 +80,7 @@ public class DscToolsViewModel : ViewModelBase
                          .OrderByDescending(p => p.IsTokenMiddleware)
                          .ThenBy(p => p.Name))
             {
-                Providers.Add(new TokenProviderItem
+                Providers.Add(new ProtocolRowViewModel
                 {
                     Name = provider.Name,
                     Severity = provider.IsTokenMiddleware ? "Pass" : "Info",

@@ -87,6 +87,61 @@ public partial class KeyMatcherViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// Fingerprints each chosen file and compares their public keys; a file that cannot be read
+    /// ends the comparison with its reason in Verdict.
+    /// </summary>
+    private void Compare()
+    {
+        Items.Clear();
+        IsMatch = null;
+        try
+        {
+            var fingerprints = new List<KeyFingerprint>();
+            if (!string.IsNullOrWhiteSpace(CertificatePath))
+            {
+                string? password = null;
+                if (Path.GetExtension(CertificatePath).ToLowerInvariant() is ".pfx" or ".p12")
+                {
+                    password = Prompt("PFX password", "Enter the password of the PFX file.");
+                    if (password is null)
+                    {
+                        Verdict = Status = "Comparison canceled. PFX password was not provided.";
+                        return;
+                    }
+                }
+                fingerprints.Add(_service.FromCertificateFile(CertificatePath, password));
+            }
+            if (!string.IsNullOrWhiteSpace(PrivateKeyPath))
+            {
+                fingerprints.Add(ReadKey());
+            }
+            if (!string.IsNullOrWhiteSpace(CsrPath))
+            {
+                fingerprints.Add(_service.FromCsrFile(CsrPath));
+            }
+
+            foreach (var fingerprint in fingerprints)
+            {
+                Items.Add(new KeyFingerprintItem
+                {
+                    Kind = fingerprint.Kind,
+                    Algorithm = fingerprint.Algorithm,
+                    Fingerprint = fingerprint.Sha256,
+                    Description = fingerprint.Description
+                });
+            }
+
+            var result = KeyMatchService.Compare(fingerprints);
+            IsMatch = result.AllMatch;
+            Verdict = Status = result.Message;
+        }
+        catch (Exception ex) when (ex is CryptographicException or IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            Verdict = Status = "Could not read a file: " + ex.Message;
+        }
+    }
+
+    /// <summary>
     /// Leaves the target path unchanged when the dialog is cancelled.
     /// </summary>
     private static void Browse(string title, string filter, Action<string> set)

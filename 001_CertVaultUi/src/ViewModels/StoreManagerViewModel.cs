@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using CertVault.Core.Services;
+using CertVault.Ui.Views;
 using Microsoft.Win32;
 
 namespace CertVault.Ui.ViewModels;
@@ -151,6 +152,49 @@ public partial class StoreManagerViewModel : ViewModelBase
         var expired = _all.Count(c => c.State == "Expired");
         var expiring = _all.Count(c => c.State == "Expiring");
         Summary = $"{Items.Count} shown of {_all.Count}  |  {expired} expired  |  {expiring} expiring within 30 days";
+    }
+
+    /// <summary>
+    /// Imports every certificate in a chosen file into the selected store, then reloads the list.
+    /// </summary>
+    private async Task Import()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = "Import certificate or PFX",
+            Filter = "Certificates|*.pfx;*.p12;*.cer;*.crt;*.der;*.pem;*.p7b|All files|*.*"
+        };
+        if (dialog.ShowDialog() != true)
+        {
+            return;
+        }
+
+        string? password = null;
+        if (Path.GetExtension(dialog.FileName).ToLowerInvariant() is ".pfx" or ".p12")
+        {
+            var prompt = new PasswordPromptWindow("PFX password", "Enter the password of the PFX file.")
+            {
+                Owner = Application.Current?.MainWindow
+            };
+            if (prompt.ShowDialog() != true)
+            {
+                Status = "Import canceled. PFX password was not provided.";
+                return;
+            }
+            password = prompt.Password;
+        }
+
+        try
+        {
+            var count = _service.Import(SelectedLocation, SelectedStore, dialog.FileName, password);
+            // The list is reloaded first, since RefreshAsync sets its own status.
+            await RefreshAsync();
+            Status = $"Imported {count} certificate(s) into {SelectedLocation}\\{SelectedStore}.";
+        }
+        catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or IOException or UnauthorizedAccessException)
+        {
+            Status = "Import failed: " + Friendly(ex);
+        }
     }
 
     private void ExportPublic()
