@@ -25,7 +25,7 @@ public partial class StoreManagerViewModel : ViewModelBase
     public StoreManagerViewModel()
     {
         RefreshCommand = new RelayCommand(async _ => await RefreshAsync(), _ => !IsBusy);
-        ImportCommand = new RelayCommand(_ => Import(), _ => !IsBusy);
+        ImportCommand = new RelayCommand(async _ => await Import(), _ => !IsBusy);
         ExportCommand = new RelayCommand(_ => ExportPublic(), _ => SelectedItem is not null);
         DeleteCommand = new RelayCommand(_ => Delete(), _ => SelectedItem is not null);
         CopyThumbprintCommand = new RelayCommand(_ =>
