@@ -187,10 +187,14 @@ public class MainWindowViewModel : INotifyPropertyChanged
             }
         });
 
-        // This only sets status text; it does not open the Export page.
         ExportCommand = new RelayCommand(_ =>
         {
-            StatusText = "Export command invoked";
+            var exportItem = NavigationItems.FirstOrDefault(n => n.ViewModel is ExportViewModel);
+            if (exportItem is not null)
+            {
+                SelectedNavigationItem = exportItem;
+                StatusText = "Opened Export";
+            }
         });
 
         OpenSettingsCommand = new RelayCommand(_ =>
