@@ -84,8 +84,10 @@ public class CertificateStoreService
     /// <summary>Imports a .pfx or PEM into a store. Needs rights for that store.</summary>
     public int Import(StoreLocation location, StoreName name, string path, string? password)
     {
-        // Exportable: the whole point of this app is to move material around.
-        var flags = X509KeyStorageFlags.Exportable
+        // Exportable: the whole point of this app is to move material around. PersistKeySet: without
+        // it Windows deletes the PFX's key file once the loaded certificate is disposed or finalized,
+        // and the stored certificate is left without a usable key.
+        var flags = X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet
                     | (location == StoreLocation.LocalMachine
                         ? X509KeyStorageFlags.MachineKeySet
                         : X509KeyStorageFlags.UserKeySet);

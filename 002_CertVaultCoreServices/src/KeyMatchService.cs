@@ -14,10 +14,10 @@ public class KeyMatchService
 {
     public KeyFingerprint FromCertificateFile(string path, string? password = null)
     {
-        // Only the first certificate of the loaded set is fingerprinted; any chain entries are
-        // ignored.
+        // One certificate of the loaded set is fingerprinted: the one holding the private key (the
+        // leaf of a PFX, whose chain entries may come first), else the first.
         var certs = new CertificateConverterService().Load(path, password);
-        return FromCertificate(certs.Certificates[0]);
+        return FromCertificate(certs.Certificates.FirstOrDefault(c => c.HasPrivateKey) ?? certs.Certificates[0]);
     }
 
     public static KeyFingerprint FromCertificate(X509Certificate2 cert)

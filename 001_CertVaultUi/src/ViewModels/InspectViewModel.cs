@@ -36,10 +36,15 @@ public class InspectViewModel : ViewModelBase
         get => _selectedCertificate;
         set
         {
-            if (!Set(ref _selectedCertificate, value))
+            // X509Certificate2 equality is issuer and serial only: a reopened copy (say the PFX with
+            // its key after the .cer) is another instance and must count as a change.
+            if (ReferenceEquals(_selectedCertificate, value))
             {
                 return;
             }
+
+            _selectedCertificate = value;
+            OnPropertyChanged();
 
             CertificateContext.SetSelected(value);
             // The chain view validates what is selected here, also from its own Validate button.
