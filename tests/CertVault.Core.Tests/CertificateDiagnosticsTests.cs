@@ -12,7 +12,7 @@ public class CertificateDiagnosticsTests
         _service.Analyze(cert).Single(r => r.Name == name);
 
     [Fact]
-    public void ValidityAndKeyStrengthRules()
+    public void ValidityKeyStrengthAndSignatureRules()
     {
         Assert.StartsWith("Expired", Finding(TestCertificates.SelfSigned("CN=old", days: -3), "Validity period").Detail);
         var soon = Finding(TestCertificates.SelfSigned("CN=soon", days: 5), "Validity period");
@@ -22,6 +22,12 @@ public class CertificateDiagnosticsTests
 
         Assert.Equal(CheckStatus.Fail, Finding(TestCertificates.SelfSigned("CN=weak", RSA.Create(1024)), "Key strength").Status);
         Assert.Equal(CheckStatus.Pass, Finding(TestCertificates.SelfSigned("CN=strong"), "Key strength").Status);
+
+        // CertificateRequest won't sign with SHA-1, so this certificate was made once with openssl.
+        var sha1 = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificateFromFile(
+            Path.Combine(AppContext.BaseDirectory, "Data", "sha1-signed.pem"));
+        Assert.Equal(CheckStatus.Fail, Finding(sha1, "Signature algorithm").Status);
+        Assert.Equal(CheckStatus.Pass, Finding(TestCertificates.SelfSigned("CN=sha256"), "Signature algorithm").Status);
     }
 
     [Fact]

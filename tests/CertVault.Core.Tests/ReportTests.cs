@@ -19,6 +19,8 @@ public class ReportTests
         folder.Write("broken.cer", "not a certificate");
         folder.Write("request.csr", "-----BEGIN CERTIFICATE REQUEST-----");
         folder.Write("readme.txt", "notes");
+        Directory.CreateDirectory(Path.Combine(folder.Path, "sub"));
+        folder.Write(Path.Combine("sub", "deep.cer"), TestCertificates.SelfSigned("CN=deep.example").ExportCertificatePem());
 
         var scan = _service.ScanFolder(folder.Path, recurse: false);
 
@@ -29,6 +31,11 @@ public class ReportTests
         Assert.Equal(3, scan.Rows.Count);
         Assert.Equal(["broken.cer"], scan.Skipped);
         Assert.Equal("CN=scan.example appears in: ", Assert.Single(scan.Duplicates)[..28]);
+        Assert.DoesNotContain(scan.Rows, r => r.Subject == "CN=deep.example");
+
+        var deep = _service.ScanFolder(folder.Path, recurse: true);
+        Assert.Equal(6, deep.TotalFiles);
+        Assert.Contains(deep.Rows, r => r.Subject == "CN=deep.example");
 
         var summary = ReportService.Summarize(scan.Rows.ToList());
         Assert.Equal((3, 0, 0, 1), (summary.Total, summary.Expired, summary.Expiring, summary.WithIssues));

@@ -34,7 +34,13 @@ public class SslAnalyzerTests
             Assert.Equal(CheckStatus.Pass, report.Findings.Single(f => f.Name == "Hostname match").Status);
             Assert.Equal(CheckStatus.Fail, report.Findings.Single(f => f.Name == "Trust chain").Status);
             Assert.InRange(report.Score, 0, 65);
-            Assert.Contains(report.Grade, new[] { "D", "F" });
+            Assert.Equal("D", report.Grade);
+
+            // The same server by address: the localhost certificate doesn't name it, which forces an F.
+            var byAddress = await new SslAnalysisService().AnalyzeAsync("127.0.0.1", port, TimeSpan.FromSeconds(10), checkRevocation: false);
+            Assert.False(byAddress.HostnameMatches);
+            Assert.Equal(CheckStatus.Fail, byAddress.Findings.Single(f => f.Name == "Hostname match").Status);
+            Assert.Equal("F", byAddress.Grade);
         }
         finally
         {
