@@ -270,8 +270,10 @@ public class ReportService
     {
         var v = value ?? string.Empty;
         // Neutralise spreadsheet formula injection: a field starting with =,+,-,@ (or a
-        // tab/CR) is executed by Excel/Sheets as a formula when the CSV is double-clicked.
-        if (v.Length > 0 && v[0] is '=' or '+' or '-' or '@' or '\t' or '\r')
+        // tab/CR) is executed by Excel/Sheets as a formula when the CSV is double-clicked. A plain
+        // signed whole number, such as the days left of an expired certificate, stays a number.
+        if (v.Length > 0 && v[0] is '=' or '+' or '-' or '@' or '\t' or '\r'
+            && !int.TryParse(v, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _))
             v = "'" + v;
         // Each field is always quoted and inner quotes doubled, so commas, quotes and line breaks
         // stay within one cell.

@@ -63,14 +63,24 @@ public class SslAnalysisService
                     return true; // never abort mid-handshake; findings are captured and reported
                 });
 
-            await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
+            try
             {
-                TargetHost = host,
-                CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
-            }, cts.Token).ConfigureAwait(false);
+                await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
+                {
+                    TargetHost = host,
+                    CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
+                }, cts.Token).ConfigureAwait(false);
 
-            report.NegotiatedProtocol = ssl.SslProtocol.ToString();
-            report.CipherSuite = ssl.NegotiatedCipherSuite.ToString();
+                report.NegotiatedProtocol = ssl.SslProtocol.ToString();
+                report.CipherSuite = ssl.NegotiatedCipherSuite.ToString();
+            }
+            catch (AuthenticationException ex)
+            {
+                // A server that accepts none of the protocols or cipher suites offered here still
+                // gets a report: the failed handshake is its finding, and the probes below still run.
+                report.Findings.Add(new CheckResult("TLS handshake", CheckStatus.Fail, ex.InnerException?.Message ?? ex.Message,
+                    "Enable TLS 1.2 or newer, with current cipher suites, on the server."));
+            }
         }
 
         // These flags are only valid because the validation callback stored the errors before
@@ -320,9 +330,9 @@ public class SslAnalysisService
                     _ => 15,
                 };
                 // A failed validity check whose detail starts with "Expires in" only costs points;
-                // every other failure of validity, hostname or revocation forces an F whatever the
-                // score.
-                if (f.Name is "Validity period" or "Hostname match" or "Revocation (OCSP/CRL)" && !f.Detail.StartsWith("Expires in", StringComparison.Ordinal))
+                // every other failure of validity, hostname, revocation or the handshake forces an F
+                // whatever the score.
+                if (f.Name is "Validity period" or "Hostname match" or "Revocation (OCSP/CRL)" or "TLS handshake" && !f.Detail.StartsWith("Expires in", StringComparison.Ordinal))
                     hardFail = true;
             }
             else if (f.Status == CheckStatus.Warn)

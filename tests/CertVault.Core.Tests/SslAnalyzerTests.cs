@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using CertVault.Core.Services;
 
@@ -51,6 +52,36 @@ public class SslAnalyzerTests
     }
 
     [Fact]
+    public async Task ServerWhoseProtocolThisStackRefusesGetsAnFReport()
+    {
+        using var issued = TestCertificates.SelfSigned("CN=localhost");
+        using var serverCertificate = X509CertificateLoader.LoadPkcs12(issued.Export(X509ContentType.Pfx, "x"), "x");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+#pragma warning disable SYSLIB0039 // TLS 1.1 is what the server is stuck on
+        var server = ServeAsync(listener, serverCertificate, stop.Token, SslProtocols.Tls11);
+#pragma warning restore SYSLIB0039
+
+        try
+        {
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var report = await new SslAnalysisService().AnalyzeAsync("localhost", port, TimeSpan.FromSeconds(10), checkRevocation: false);
+
+            Assert.Null(report.ServerCertificate);
+            Assert.Equal(CheckStatus.Fail, report.Findings.Single(f => f.Name == "TLS handshake").Status);
+            Assert.False(report.ProtocolSupport["TLS 1.2"]);
+            Assert.Equal("F", report.Grade);
+        }
+        finally
+        {
+            stop.Cancel();
+            listener.Stop();
+            await server;
+        }
+    }
+
+    [Fact]
     public async Task ClosedPortThrowsSocketException()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -62,7 +93,8 @@ public class SslAnalyzerTests
             new SslAnalysisService().AnalyzeAsync("127.0.0.1", port, TimeSpan.FromSeconds(5), checkRevocation: false));
     }
 
-    private static async Task ServeAsync(TcpListener listener, X509Certificate2 certificate, CancellationToken ct)
+    private static async Task ServeAsync(TcpListener listener, X509Certificate2 certificate, CancellationToken ct,
+        SslProtocols protocols = SslProtocols.None)
     {
         var handshakes = new List<Task>();
         while (!ct.IsCancellationRequested)
@@ -75,8 +107,8 @@ public class SslAnalyzerTests
                 using (client)
                 using (var ssl = new SslStream(client.GetStream()))
                 {
-                    try { await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = certificate }, ct); }
-                    catch (Exception ex) when (ex is IOException or System.Security.Authentication.AuthenticationException or OperationCanceledException) { }
+                    try { await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = certificate, EnabledSslProtocols = protocols }, ct); }
+                    catch (Exception ex) when (ex is IOException or AuthenticationException or OperationCanceledException) { }
                 }
             }));
         }
