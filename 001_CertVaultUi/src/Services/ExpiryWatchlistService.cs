@@ -63,9 +63,10 @@ public sealed class ExpiryWatchlistService
 
     /// <summary>
     /// Returns an empty list when the file is missing, unreadable or not valid JSON, so a corrupt
-    /// file reads as an empty watchlist.
+    /// file reads as an empty watchlist. With throwIfUnreadable, a file that exists but cannot be
+    /// read (locked, no access) throws instead, so it is never mistaken for an empty one.
     /// </summary>
-    public List<ExpiryTrackedCertificate> GetTrackedCertificates()
+    public List<ExpiryTrackedCertificate> GetTrackedCertificates(bool throwIfUnreadable = false)
     {
         try
         {
@@ -77,7 +78,7 @@ public sealed class ExpiryWatchlistService
             var json = File.ReadAllText(WatchlistFile);
             return JsonSerializer.Deserialize<List<ExpiryTrackedCertificate>>(json) ?? [];
         }
-        catch
+        catch (Exception ex) when (!(throwIfUnreadable && ex is IOException or UnauthorizedAccessException))
         {
             return [];
         }
@@ -89,8 +90,9 @@ public sealed class ExpiryWatchlistService
     /// </summary>
     public int AddOrUpdateRange(IEnumerable<ExpiryTrackedCertificate> items)
     {
-        // ToDictionary throws if the saved file already holds two entries with the same key.
-        var existing = GetTrackedCertificates()
+        // ToDictionary throws if the saved file already holds two entries with the same key. A file
+        // that cannot be read throws too, so Save below never rewrites it with the new items alone.
+        var existing = GetTrackedCertificates(throwIfUnreadable: true)
             .ToDictionary(c => c.GetIdentityKey(), c => c, StringComparer.OrdinalIgnoreCase);
 
         var updated = 0;

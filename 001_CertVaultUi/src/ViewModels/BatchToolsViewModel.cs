@@ -17,6 +17,7 @@ public class BatchToolsViewModel : ViewModelBase
     private bool _includeSubfolders = true;
     private bool _isBusy;
     private FolderScanResult? _scan;
+    private string _scannedFolder = string.Empty;
     private string _fileSummary = "Pick a folder and press Scan.";
     private string _healthSummary = string.Empty;
     private readonly ReportService _service = new();
@@ -49,7 +50,7 @@ public class BatchToolsViewModel : ViewModelBase
                 () => ReportService.BuildCsv(_scan!.Rows), new UTF8Encoding(true)),
             _ => _scan is not null);
         SaveHtmlCommand = new RelayCommand(_ => Save("HTML (*.html)|*.html", "batch-report.html",
-                () => ReportService.BuildHtml(_scan!.Rows, "Batch Certificate Scan - " + Path.GetFileName(FolderPath.TrimEnd('\\', '/'))), new UTF8Encoding(false)),
+                () => ReportService.BuildHtml(_scan!.Rows, "Batch Certificate Scan - " + Path.GetFileName(_scannedFolder.TrimEnd('\\', '/'))), new UTF8Encoding(false)),
             _ => _scan is not null);
     }
 
@@ -87,6 +88,7 @@ public class BatchToolsViewModel : ViewModelBase
             var recurse = IncludeSubfolders;
             var result = await Task.Run(() => _service.ScanFolder(folder, recurse));
             _scan = result;
+            _scannedFolder = folder;
             // Rows are added after the await, back on the calling context, because the
             // ObservableCollection is bound to the UI.
             foreach (var row in result.Rows) Rows.Add(row);

@@ -60,7 +60,7 @@ public class ChainValidationViewModel : INotifyPropertyChanged
 
     public ChainValidationViewModel()
     {
-        ValidateCommand = new RelayCommand(async _ => await ValidateSelectedAsync());
+        ValidateCommand = new RelayCommand(async _ => await ValidateSelectedAsync(), _ => !IsBusy);
         CancelCommand = new RelayCommand(_ => Cancel());
 
         SetOnlineCommand = new RelayCommand(_ =>

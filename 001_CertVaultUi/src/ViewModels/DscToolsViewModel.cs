@@ -11,6 +11,7 @@ public class DscToolsViewModel : ViewModelBase
 
     private readonly DscService _service = new();
     private DscCertificateInfo? _selected;
+    private int _evaluation;
     private bool _isBusy;
     private string _summary = "Press Refresh to look for Digital Signature Certificates.";
     private string _readerSummary = string.Empty;
@@ -126,6 +127,7 @@ public class DscToolsViewModel : ViewModelBase
     private async System.Threading.Tasks.Task EvaluateAsync()
     {
         Checks.Clear();
+        int run = ++_evaluation;
 
         DscCertificateInfo? cert = SelectedCertificate;
         if (cert is null) return;
@@ -134,8 +136,9 @@ public class DscToolsViewModel : ViewModelBase
         {
             IReadOnlyList<CheckResult> results = await System.Threading.Tasks.Task.Run(() => _service.EvaluateFromStore(cert.Thumbprint));
 
-            // A slower earlier run must not add its checks to a newer selection.
-            if (SelectedCertificate?.Thumbprint != cert.Thumbprint) return;
+            // A slower earlier run must not add its checks to a newer selection, nor add them a
+            // second time beside a newer run for the same certificate.
+            if (run != _evaluation) return;
 
             foreach (CheckResult result in results) Checks.Add(CheckItemViewModel.From(result));
         }

@@ -372,10 +372,17 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
                 CertVault.Core.Services.ReportService.Csv(item.Source)));
         }
 
-        // The UTF-8 byte order mark is written so spreadsheet programs recognise the encoding of
-        // non-ASCII subjects.
-        File.WriteAllText(save.FileName, lines.ToString(), new System.Text.UTF8Encoding(true));
-        Status = "Expiry report exported.";
+        try
+        {
+            // The UTF-8 byte order mark is written so spreadsheet programs recognise the encoding of
+            // non-ASCII subjects.
+            File.WriteAllText(save.FileName, lines.ToString(), new System.Text.UTF8Encoding(true));
+            Status = "Expiry report exported.";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Status = "Export failed: " + ex.Message;
+        }
     }
 
     private void OpenSelectedCertificate()

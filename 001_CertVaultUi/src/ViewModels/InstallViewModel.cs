@@ -134,9 +134,10 @@ public class InstallViewModel : INotifyPropertyChanged
         try
         {
             var bytes = await File.ReadAllBytesAsync(dlg.FileName);
-            // EphemeralKeySet keeps any private key in memory only, so whether a key is kept with
-            // the stored certificate depends on how X509Store handles it.
-            using var cert = new X509Certificate2(bytes, password, X509KeyStorageFlags.EphemeralKeySet);
+            // PersistKeySet, in the key set of the chosen location, keeps a PFX's private key with the
+            // stored certificate; an in-memory (ephemeral) key would not be stored with it.
+            using var cert = new X509Certificate2(bytes, password, X509KeyStorageFlags.PersistKeySet
+                | (SelectedLocation == StoreLocation.LocalMachine ? X509KeyStorageFlags.MachineKeySet : X509KeyStorageFlags.UserKeySet));
             using var store = new X509Store(SelectedStore, SelectedLocation);
             store.Open(OpenFlags.ReadWrite);
             store.Add(cert);

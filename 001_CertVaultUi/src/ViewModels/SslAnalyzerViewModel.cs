@@ -159,9 +159,10 @@ public class SslAnalyzerViewModel : ViewModelBase
 
         IsBusy = true;
         HasResult = false;
-        // The previous report is dropped before the call, so the copy and save commands never act
-        // on a result for another host.
+        // The previous report and its certificate details are dropped before the call, so the copy
+        // and save commands never act on a result for another host.
         _report = null;
+        Negotiated = CertificateSubject = CertificateIssuer = Validity = KeyInfo = SubjectAlternativeNames = "-";
         Protocols.Clear();
         ChainItems.Clear();
         Findings.Clear();

@@ -21,6 +21,7 @@ public partial class StoreManagerViewModel : ViewModelBase
     private string _summary = string.Empty;
     private StoreCertificateInfo? _selectedItem;
     private bool _isBusy;
+    private int _refresh;
 
     public StoreManagerViewModel()
     {
@@ -94,22 +95,26 @@ public partial class StoreManagerViewModel : ViewModelBase
 
     /// <summary>
     /// Location and store are captured first so the status text names the store actually read, even
-    /// if the selection changes meanwhile.
+    /// if the selection changes meanwhile. Only the latest load fills the list and clears IsBusy.
     /// </summary>
     private async Task RefreshAsync()
     {
         IsBusy = true;
+        var run = ++_refresh;
         var location = SelectedLocation;
         var store = SelectedStore;
         try
         {
             // The store walk runs off the UI thread.
-            _all = await Task.Run(() => _service.List(location, store));
+            var loaded = await Task.Run(() => _service.List(location, store));
+            if (run != _refresh) return;
+            _all = loaded;
             ApplyFilter();
             Status = $"Loaded {_all.Count} certificate(s) from {location}\\{store}";
         }
         catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or UnauthorizedAccessException)
         {
+            if (run != _refresh) return;
             // On a read failure the list is emptied so no entries from a previous store remain
             // visible.
             _all = Array.Empty<StoreCertificateInfo>();
@@ -118,7 +123,7 @@ public partial class StoreManagerViewModel : ViewModelBase
         }
         finally
         {
-            IsBusy = false;
+            if (run == _refresh) IsBusy = false;
         }
     }
 
