@@ -17,15 +17,8 @@ public class SslAnalyzerTests
             TestCertificates.AddDnsNames(r, "localhost");
             TestCertificates.AddEku(r, "1.3.6.1.5.5.7.3.1");
         });
-        using var serverCertificate = X509CertificateLoader.LoadPkcs12(issued.Export(X509ContentType.Pfx, "x"), "x");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-        var server = ServeAsync(listener, serverCertificate, stop.Token);
-
-        try
+        await WithServerAsync(issued, SslProtocols.None, async port =>
         {
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             var report = await new SslAnalysisService().AnalyzeAsync("localhost", port, TimeSpan.FromSeconds(10), checkRevocation: false);
 
             Assert.True(report.HostnameMatches);
@@ -42,43 +35,24 @@ public class SslAnalyzerTests
             Assert.False(byAddress.HostnameMatches);
             Assert.Equal(CheckStatus.Fail, byAddress.Findings.Single(f => f.Name == "Hostname match").Status);
             Assert.Equal("F", byAddress.Grade);
-        }
-        finally
-        {
-            stop.Cancel();
-            listener.Stop();
-            await server;
-        }
+        });
     }
 
     [Fact]
     public async Task ServerWhoseProtocolThisStackRefusesGetsAnFReport()
     {
         using var issued = TestCertificates.SelfSigned("CN=localhost");
-        using var serverCertificate = X509CertificateLoader.LoadPkcs12(issued.Export(X509ContentType.Pfx, "x"), "x");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
 #pragma warning disable SYSLIB0039 // TLS 1.1 is what the server is stuck on
-        var server = ServeAsync(listener, serverCertificate, stop.Token, SslProtocols.Tls11);
+        await WithServerAsync(issued, SslProtocols.Tls11, async port =>
 #pragma warning restore SYSLIB0039
-
-        try
         {
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             var report = await new SslAnalysisService().AnalyzeAsync("localhost", port, TimeSpan.FromSeconds(10), checkRevocation: false);
 
             Assert.Null(report.ServerCertificate);
             Assert.Equal(CheckStatus.Fail, report.Findings.Single(f => f.Name == "TLS handshake").Status);
             Assert.False(report.ProtocolSupport["TLS 1.2"]);
             Assert.Equal("F", report.Grade);
-        }
-        finally
-        {
-            stop.Cancel();
-            listener.Stop();
-            await server;
-        }
+        });
     }
 
     [Fact]
@@ -93,8 +67,28 @@ public class SslAnalyzerTests
             new SslAnalysisService().AnalyzeAsync("127.0.0.1", port, TimeSpan.FromSeconds(5), checkRevocation: false));
     }
 
-    private static async Task ServeAsync(TcpListener listener, X509Certificate2 certificate, CancellationToken ct,
-        SslProtocols protocols = SslProtocols.None)
+    /// <summary>Serves TLS with the certificate on a free loopback port while the test runs against it.</summary>
+    private static async Task WithServerAsync(X509Certificate2 issued, SslProtocols protocols, Func<int, Task> test)
+    {
+        using var serverCertificate = X509CertificateLoader.LoadPkcs12(issued.Export(X509ContentType.Pfx, "x"), "x");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var server = ServeAsync(listener, serverCertificate, protocols, stop.Token);
+
+        try
+        {
+            await test(((IPEndPoint)listener.LocalEndpoint).Port);
+        }
+        finally
+        {
+            stop.Cancel();
+            listener.Stop();
+            await server;
+        }
+    }
+
+    private static async Task ServeAsync(TcpListener listener, X509Certificate2 certificate, SslProtocols protocols, CancellationToken ct)
     {
         var handshakes = new List<Task>();
         while (!ct.IsCancellationRequested)
