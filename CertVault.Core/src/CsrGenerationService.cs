@@ -477,14 +477,14 @@ public class CsrGenerationService
             // any read failure, fall back to hex of the full encoded value.
             if (tag.TagClass == TagClass.Universal)
             {
-                return tag.TagValue switch
+                return (UniversalTagNumber)tag.TagValue switch
                 {
-                    12 => reader.ReadCharacterString(UniversalTagNumber.UTF8String),
-                    19 => reader.ReadCharacterString(UniversalTagNumber.PrintableString),
-                    22 => reader.ReadCharacterString(UniversalTagNumber.IA5String),
-                    30 => reader.ReadCharacterString(UniversalTagNumber.BMPString),
-                    20 => reader.ReadCharacterString(UniversalTagNumber.T61String),
-                    28 => reader.ReadCharacterString(UniversalTagNumber.UniversalString),
+                    UniversalTagNumber.UTF8String => reader.ReadCharacterString(UniversalTagNumber.UTF8String),
+                    UniversalTagNumber.PrintableString => reader.ReadCharacterString(UniversalTagNumber.PrintableString),
+                    UniversalTagNumber.IA5String => reader.ReadCharacterString(UniversalTagNumber.IA5String),
+                    UniversalTagNumber.BMPString => reader.ReadCharacterString(UniversalTagNumber.BMPString),
+                    UniversalTagNumber.T61String => reader.ReadCharacterString(UniversalTagNumber.T61String),
+                    UniversalTagNumber.UniversalString => reader.ReadCharacterString(UniversalTagNumber.UniversalString),
                     _ => Convert.ToHexString(reader.ReadEncodedValue().ToArray())
                 };
             }
@@ -545,10 +545,10 @@ public class CsrGenerationService
                     {
                         var extension = extSeq.ReadSequence();
                         var extOid = extension.ReadObjectIdentifier();
-                        // The optional critical flag is a universal BOOLEAN (tag 1) that sits
-                        // between the OID and the value. It has to be consumed before the OCTET
-                        // STRING can be read.
-                        if (extension.HasData && extension.PeekTag().TagClass == TagClass.Universal && extension.PeekTag().TagValue == 1)
+                        // The optional critical flag is a universal BOOLEAN that sits between the
+                        // OID and the value. It has to be consumed before the OCTET STRING can be
+                        // read.
+                        if (extension.HasData && extension.PeekTag().HasSameClassAndValue(Asn1Tag.Boolean))
                         {
                             extension.ReadBoolean();
                         }

@@ -59,8 +59,7 @@ public class DscService
 		var ekus = Ekus(cert);
 		// An Indian issuer alone qualifies, even with no signing EKU; either signing OID alone
 		// qualifies too, whatever the issuer.
-		bool chained = info.IsIndianCa || ekus.Contains(DocumentSigningOid) || ekus.Contains(AdobePdfSigningOid);
-		return chained;
+		return info.IsIndianCa || ekus.Contains(DocumentSigningOid) || ekus.Contains(AdobePdfSigningOid);
 	}
 
 	/// <summary>Extracts the facts needed for the UI plus a short human summary.</summary>
@@ -207,9 +206,9 @@ public class DscService
 			// root.
 			bool reachesIndia = chain.ChainElements.Any(e => e.Certificate.Subject.Contains("CCA India", StringComparison.OrdinalIgnoreCase));
 			// True when the chain status has neither UntrustedRoot nor PartialChain.
-			bool rootError = !chain.ChainStatus.Any(s => s.Status == X509ChainStatusFlags.UntrustedRoot || s.Status == X509ChainStatusFlags.PartialChain);
+			bool rootTrusted = !chain.ChainStatus.Any(s => s.Status == X509ChainStatusFlags.UntrustedRoot || s.Status == X509ChainStatusFlags.PartialChain);
 
-			if (reachesIndia && rootError)
+			if (reachesIndia && rootTrusted)
 				return new CheckResult("Trust chain", CheckStatus.Pass, "Chains to CCA India: " + string.Join(" > ", names));
 			if (reachesIndia)
 				return new CheckResult("Trust chain", CheckStatus.Warn,

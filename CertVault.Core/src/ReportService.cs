@@ -74,16 +74,16 @@ public class ReportService
 
         // Path.GetExtension includes the dot and compares case-insensitively, so "CERT.PEM"
         // matches ".pem"; a file with no extension never matches.
-        static bool ex(string f, string[] exts) =>
+        static bool HasExtension(string f, string[] exts) =>
             exts.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase);
 
         return new FolderScanResult(
             certRows,
             skipped,
             all.Count,
-            all.Count(f => ex(f, CertificateExtensions)),
-            all.Count(f => ex(f, new[] { ".pfx", ".p12" })),
-            all.Count(f => ex(f, CsrExtensions)),
+            all.Count(f => HasExtension(f, CertificateExtensions)),
+            all.Count(f => HasExtension(f, new[] { ".pfx", ".p12" })),
+            all.Count(f => HasExtension(f, CsrExtensions)),
             duplicates);
     }
 

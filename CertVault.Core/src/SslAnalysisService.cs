@@ -109,28 +109,28 @@ public class SslAnalysisService
         // Run probes concurrently; a rejected protocol only counts when the local stack can negotiate it.
         // A rejection is only meaningful when your stack speaks the protocol:
         // otherwise the probe reports on YOUR machine, not on the server.
-        var tasks = new[]
+        var tasks = new (string Name, SslProtocols Protocol)[]
         {
             ("TLS 1.3", SslProtocols.Tls13),
             ("TLS 1.2", SslProtocols.Tls12),
             ("TLS 1.1", SslProtocols.Tls11),
             ("TLS 1.0", SslProtocols.Tls),
-        }.Select(async p => (p.Item1, p.Item2, Accepted: await TryProtocolAsync(report.Host, report.Port, p.Item2, timeout, ct).ConfigureAwait(false))).ToList();
+        }.Select(async p => (p.Name, p.Protocol, Accepted: await TryProtocolAsync(report.Host, report.Port, p.Protocol, timeout, ct).ConfigureAwait(false))).ToList();
 
         foreach (var r in await Task.WhenAll(tasks).ConfigureAwait(false))
         {
             // A rejection turns into "untested" only when the loopback probe shows this PC cannot
             // speak the protocol. Accepted results skip that probe, since the handshake itself
             // proves local support.
-            bool untested = !r.Accepted && !await CanNegotiateLocallyAsync(r.Item2).ConfigureAwait(false);
+            bool untested = !r.Accepted && !await CanNegotiateLocallyAsync(r.Protocol).ConfigureAwait(false);
             if (untested)
             {
-                report.UntestedProtocols.Add(r.Item1);
+                report.UntestedProtocols.Add(r.Name);
                 continue;
             }
             // ProtocolSupport holds only protocols that were really tested, so the findings read a
             // missing key as "unknown", not as "rejected".
-            report.ProtocolSupport[r.Item1] = r.Accepted;
+            report.ProtocolSupport[r.Name] = r.Accepted;
         }
     }
 
