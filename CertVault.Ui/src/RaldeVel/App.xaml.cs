@@ -76,7 +76,7 @@ public partial class App : Application
         base.OnExit(e);
     }
 
-    private void OnSettingsChanged(CertVault.Ui.Services.AppSettings settings)
+    private void OnSettingsChanged(AppSettings settings)
     {
         ApplyScheduledTaskSettings(settings);
     }
@@ -85,7 +85,7 @@ public partial class App : Application
     /// Registration errors are swallowed so settings changes never crash the UI; the task just
     /// stays as it was.
     /// </summary>
-    private void ApplyScheduledTaskSettings(CertVault.Ui.Services.AppSettings settings)
+    private void ApplyScheduledTaskSettings(AppSettings settings)
     {
         try
         {

@@ -16,21 +16,21 @@ public sealed class ExpiryTrackedCertificate
     public string? StoreName { get; set; }
     public string? RawDataBase64 { get; set; }
 
-    public static ExpiryTrackedCertificate FromLoadedCertificate(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+    public static ExpiryTrackedCertificate FromLoadedCertificate(X509Certificate2 cert)
     {
         return new ExpiryTrackedCertificate
         {
             Thumbprint = cert.Thumbprint ?? string.Empty,
             SubjectHint = cert.Subject ?? string.Empty,
             Source = "Loaded",
-            RawDataBase64 = Convert.ToBase64String(cert.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert))
+            RawDataBase64 = Convert.ToBase64String(cert.Export(X509ContentType.Cert))
         };
     }
 
     public static ExpiryTrackedCertificate FromStoreCertificate(
-        System.Security.Cryptography.X509Certificates.X509Certificate2 cert,
-        System.Security.Cryptography.X509Certificates.StoreLocation location,
-        System.Security.Cryptography.X509Certificates.StoreName name)
+        X509Certificate2 cert,
+        StoreLocation location,
+        StoreName name)
     {
         return new ExpiryTrackedCertificate
         {
@@ -39,7 +39,7 @@ public sealed class ExpiryTrackedCertificate
             Source = $"Store:{location}\\{name}",
             StoreLocation = location.ToString(),
             StoreName = name.ToString(),
-            RawDataBase64 = Convert.ToBase64String(cert.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert))
+            RawDataBase64 = Convert.ToBase64String(cert.Export(X509ContentType.Cert))
         };
     }
 
@@ -49,17 +49,17 @@ public sealed class ExpiryTrackedCertificate
     /// </summary>
     public string GetIdentityKey()
     {
-        return $"{(Thumbprint ?? string.Empty).Replace(" ", string.Empty).ToUpperInvariant()}";
+        return (Thumbprint ?? string.Empty).Replace(" ", string.Empty).ToUpperInvariant();
     }
 }
 
 public sealed class ExpiryWatchlistService
 {
-    private static readonly string SettingsDir = System.IO.Path.Combine(
+    private static readonly string SettingsDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "RaldeVel");
 
-    private static readonly string WatchlistFile = System.IO.Path.Combine(SettingsDir, "expiry-watchlist.json");
+    private static readonly string WatchlistFile = Path.Combine(SettingsDir, "expiry-watchlist.json");
 
     /// <summary>
     /// Returns an empty list when the file is missing, unreadable or not valid JSON, so a corrupt

@@ -92,10 +92,10 @@ public class DscToolsViewModel : ViewModelBase
             Readers.Clear();
             foreach (string reader in tokens.Readers) Readers.Add(reader);
 
-            int tokenMedia = tokens.Providers.Count(p => p.IsTokenMiddleware);
+            int tokenDrivers = tokens.Providers.Count(p => p.IsTokenMiddleware);
             ReaderSummary =
-                $"{tokenMedia} token driver(s) and {tokens.Readers.Count} smart card reader(s) registered. " +
-                (tokenMedia == 0 ? "Install your USB token's driver (ePass, WatchData, SafeNet...) if your DSC does not show up." : string.Empty);
+                $"{tokenDrivers} token driver(s) and {tokens.Readers.Count} smart card reader(s) registered. " +
+                (tokenDrivers == 0 ? "Install your USB token's driver (ePass, WatchData, SafeNet...) if your DSC does not show up." : string.Empty);
 
             // These counts depend on the exact State strings "Expired" and "Expiring" produced by
             // the service.

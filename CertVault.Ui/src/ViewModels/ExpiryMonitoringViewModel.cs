@@ -3,6 +3,8 @@ using System.ComponentModel;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Input;
+using CertVault.Core.Services;
+using CertVault.Ui.Services;
 using Microsoft.Win32;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
@@ -24,7 +26,7 @@ public sealed class ExpiryItem
 
 public class ExpiryMonitoringViewModel : INotifyPropertyChanged
 {
-    private readonly CertVault.Ui.Services.ExpiryWatchlistService _watchlistService = new();
+    private readonly ExpiryWatchlistService _watchlistService = new();
     /// <summary>
     /// Keys are normalised thumbprints (no spaces, upper case); OpenSelectedCertificate looks
     /// certificates up using the same normalisation.
@@ -69,7 +71,7 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
     /// <summary>
     /// The starting value comes from saved settings; each later change is saved right away.
     /// </summary>
-    private int _warningDays = Ui.Services.AppSettingsService.Current.ExpiryWarningDays;
+    private int _warningDays = AppSettingsService.Current.ExpiryWarningDays;
     public int WarningDays
     {
         get => _warningDays;
@@ -77,9 +79,9 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
         {
             _warningDays = value;
             OnPropertyChanged(nameof(WarningDays));
-            var s = CertVault.Ui.Services.AppSettingsService.Current;
+            var s = AppSettingsService.Current;
             s.ExpiryWarningDays = value;
-            CertVault.Ui.Services.AppSettingsService.Save(s);
+            AppSettingsService.Save(s);
         }
     }
 
@@ -119,7 +121,7 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
         {
             _status = value;
             OnPropertyChanged(nameof(Status));
-            CertVault.Ui.Services.DiagnosticsClient.LogStatus("Expiry Monitoring", value);
+            DiagnosticsClient.LogStatus("Expiry Monitoring", value);
         }
     }
 
@@ -154,7 +156,7 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
     {
         RefreshCommand = new RelayCommand(_ => Refresh());
         ExportCsvCommand = new RelayCommand(_ => ExportCsv(), _ => Items.Count > 0);
-        TrackLoadedCommand = new RelayCommand(_ => TrackLoadedCertificates(), _ => CertVault.Ui.Services.CertificateContext.Certificates.Count > 0);
+        TrackLoadedCommand = new RelayCommand(_ => TrackLoadedCertificates(), _ => CertificateContext.Certificates.Count > 0);
         TrackStoreCommand = new RelayCommand(_ => TrackStoreCertificates());
         // CanExecute reads the watchlist each time it is evaluated.
         ClearTrackedCommand = new RelayCommand(_ => ClearTrackedCertificates(), _ => _watchlistService.GetTrackedCertificates().Count > 0);
@@ -164,7 +166,7 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
 
     private void TrackLoadedCertificates()
     {
-        var loaded = CertVault.Ui.Services.CertificateContext.Certificates;
+        var loaded = CertificateContext.Certificates;
         if (loaded.Count == 0)
         {
             Status = "No loaded certificates available to track.";
@@ -172,7 +174,7 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
         }
 
         // The query is lazy; AddOrUpdateRange enumerates it.
-        var records = loaded.Select(c => CertVault.Ui.Services.ExpiryTrackedCertificate.FromLoadedCertificate(c));
+        var records = loaded.Select(c => ExpiryTrackedCertificate.FromLoadedCertificate(c));
         var added = _watchlistService.AddOrUpdateRange(records);
         // Refresh runs before the status is set so TrackedCertificatesCount is current, and
         // because Refresh itself overwrites Status.
@@ -191,7 +193,7 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
             // it.
             var records = store.Certificates
                 .Cast<X509Certificate2>()
-                .Select(c => CertVault.Ui.Services.ExpiryTrackedCertificate.FromStoreCertificate(c, SelectedStoreLocation, SelectedStoreName));
+                .Select(c => ExpiryTrackedCertificate.FromStoreCertificate(c, SelectedStoreLocation, SelectedStoreName));
 
             var added = _watchlistService.AddOrUpdateRange(records);
             Refresh();
@@ -284,7 +286,7 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
             if (ExpiredCount > 0 || ExpiringSoonCount > 0)
             {
                 _alertShownThisSession = true;
-                Services.DiagnosticsClient.Warn("Expiry Monitoring",
+                DiagnosticsClient.Warn("Expiry Monitoring",
                     $"Certificate alert: {ExpiredCount} expired, {ExpiringSoonCount} expiring soon.");
             }
         }
@@ -298,7 +300,7 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
         CommandManager.InvalidateRequerySuggested();
     }
 
-    private static X509Certificate2? ResolveTrackedCertificate(CertVault.Ui.Services.ExpiryTrackedCertificate record)
+    private static X509Certificate2? ResolveTrackedCertificate(ExpiryTrackedCertificate record)
     {
         try
         {
@@ -344,7 +346,7 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
 
         // The last fallback checks certificates loaded in the app; it returns null when nothing
         // matches, and the row shows as Missing.
-        return CertVault.Ui.Services.CertificateContext.Certificates
+        return CertificateContext.Certificates
             .FirstOrDefault(c => string.Equals(c.Thumbprint, record.Thumbprint, StringComparison.OrdinalIgnoreCase));
     }
 
@@ -364,12 +366,12 @@ public class ExpiryMonitoringViewModel : INotifyPropertyChanged
             var days = item.DaysLeft == int.MinValue ? string.Empty : item.DaysLeft.ToString();
 
             lines.AppendLine(string.Join(",",
-                CertVault.Core.Services.ReportService.Csv(item.Subject),
-                CertVault.Core.Services.ReportService.Csv(item.Thumbprint),
-                CertVault.Core.Services.ReportService.Csv(notAfter),
-                CertVault.Core.Services.ReportService.Csv(days),
-                CertVault.Core.Services.ReportService.Csv(item.Status),
-                CertVault.Core.Services.ReportService.Csv(item.Source)));
+                ReportService.Csv(item.Subject),
+                ReportService.Csv(item.Thumbprint),
+                ReportService.Csv(notAfter),
+                ReportService.Csv(days),
+                ReportService.Csv(item.Status),
+                ReportService.Csv(item.Source)));
         }
 
         try

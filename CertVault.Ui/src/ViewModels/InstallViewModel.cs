@@ -144,10 +144,6 @@ public class InstallViewModel : INotifyPropertyChanged
 
             Status = $"Imported {Path.GetFileName(dlg.FileName)} to {SelectedLocation}\\{SelectedStore}";
         }
-        catch (CryptographicException ex)
-        {
-            Status = $"Import failed: {ex.Message}";
-        }
         catch (Exception ex)
         {
             Status = $"Import failed: {ex.Message}";

@@ -7,12 +7,12 @@ using Microsoft.Win32;
 
 namespace CertVault.Ui.ViewModels;
 
+/// <summary>
+/// View model that lists one Windows certificate store, filters it in memory and exports or
+/// removes single entries.
+/// </summary>
 public partial class StoreManagerViewModel : ViewModelBase
 {
-    /// <summary>
-    /// View model that lists one Windows certificate store, filters it in memory and exports or
-    /// removes single entries.
-    /// </summary>
     private readonly CertificateStoreService _service = new();
     private IReadOnlyList<StoreCertificateInfo> _all = Array.Empty<StoreCertificateInfo>();
     private StoreLocation _selectedLocation = StoreLocation.CurrentUser;
